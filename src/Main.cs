@@ -79,30 +79,6 @@ namespace OffMapCaravanLoading
         }
     }
 
-    [HarmonyPatch(typeof(Caravan), nameof(Caravan.GetGizmos))]
-    public static class Caravan_GetGizmos_Patch
-    {
-        public static IEnumerable<Gizmo> Postfix(IEnumerable<Gizmo> values, Caravan __instance)
-        {
-            LoadingComp loadingComp = __instance.GetComponent<LoadingComp>();
-
-            foreach (Gizmo gizmo in values)
-            {
-                // While packing, a gizmo is dropped if it is the split action, the pause toggle,
-                // or neither a Command_Action nor a Command_Toggle. Other actions and toggles are
-                // kept, because their failing label test makes the condition false.
-                if (
-                    (loadingComp != null && loadingComp.busyPacking)
-                    && ((gizmo as Command_Action) == null || (gizmo as Command_Action).defaultLabel == "CommandSplitCaravan".Translate())
-                    && ((gizmo as Command_Toggle) == null || (gizmo as Command_Toggle).defaultLabel == "CommandPauseCaravan".Translate())
-                    )
-                    continue;
-
-                yield return gizmo;
-            }
-        }
-    }
-
     [HarmonyPatch(typeof(Caravan), nameof(Caravan.GetInspectString))]
     public static class Caravan_GetInspectString_Patch
     {

@@ -52,6 +52,13 @@ namespace OffMapCaravanLoading
 			base.ExposeData();
 		}
 	}
+	//Option values of the int settings above, numbered as their radio buttons
+	public enum ItemScaling { PerItem = 0, None = 2 }
+
+	public enum PawnScaling { Square = 0, Linear = 1, Constant = 2 }
+
+	public enum SchedulingStyle { ColonyClock = 1, RandyRegular = 2 }
+
 	//Settings in mod menu
 	public class OffMapCaravanLoadingMod : Mod
 	{

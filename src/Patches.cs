@@ -114,6 +114,30 @@ public static class Patches
     }
 
     /// <summary>
+    /// Postfix on the caravan's gizmos: while packing, the split and pause commands and every
+    /// gizmo that is neither a Command_Action nor a Command_Toggle are dropped.
+    /// </summary>
+    public static IEnumerable<Gizmo> Patch_GetGizmos(IEnumerable<Gizmo> values, Caravan __instance)
+    {
+        LoadingComp loadingComp = __instance.GetComponent<LoadingComp>();
+
+        foreach (Gizmo gizmo in values)
+        {
+            // While packing, a gizmo is dropped if it is the split action, the pause toggle,
+            // or neither a Command_Action nor a Command_Toggle. Other actions and toggles are
+            // kept, because their failing label test makes the condition false.
+            if (
+                (loadingComp != null && loadingComp.busyPacking)
+                && ((gizmo as Command_Action) == null || (gizmo as Command_Action).defaultLabel == "CommandSplitCaravan".Translate())
+                && ((gizmo as Command_Toggle) == null || (gizmo as Command_Toggle).defaultLabel == "CommandPauseCaravan".Translate())
+                )
+                continue;
+
+            yield return gizmo;
+        }
+    }
+
+    /// <summary>
     /// Rebuilds the whole caravan inspect string and overwrites the original result. The rest line
     /// and the packing line differ from the base text; the other lines are rebuilt in the same
     /// order.
@@ -395,9 +419,9 @@ public static class Patches
                     // A zero hostile time lets packing start immediately despite the threat.
                     if ((int)OffMapCaravanLoadingSettings.hostileTime == 0)
                     {
-                        StartPackingProcess(__instance, __instance.transferables, ___startingTile, ___map, __instance.CurrentTile, ___destinationTile,
-                            ___reform, ___reform);
-                        __instance.Close();
+                        if (StartPackingProcess(__instance, __instance.transferables, ___startingTile, ___map, __instance.CurrentTile, ___destinationTile,
+                            ___reform, ___reform))
+                            __instance.Close();
                     }
                     else if (Find.TickManager.TicksGame - GenDate.TicksPerDay > hostileTick)
                     {
@@ -406,8 +430,8 @@ public static class Patches
                     }
                     else if (Find.TickManager.TicksGame > hostileTick)
                     {
-                        StartPackingProcess(__instance, __instance.transferables, ___startingTile, ___map, __instance.CurrentTile, ___destinationTile, ___reform, ___reform);
-                        __instance.Close();
+                        if (StartPackingProcess(__instance, __instance.transferables, ___startingTile, ___map, __instance.CurrentTile, ___destinationTile, ___reform, ___reform))
+                            __instance.Close();
                     }
                     else
                     {
@@ -421,10 +445,9 @@ public static class Patches
             }
             else
             {
-                // No threat: pack immediately. The dialog is closed after the packing call
-                // returns.
-                StartPackingProcess(__instance, __instance.transferables, ___startingTile, ___map, __instance.CurrentTile, ___destinationTile, ___reform, ___reform);
-                __instance.Close();
+                // No threat: pack immediately. The dialog is closed once packing has started.
+                if (StartPackingProcess(__instance, __instance.transferables, ___startingTile, ___map, __instance.CurrentTile, ___destinationTile, ___reform, ___reform))
+                    __instance.Close();
             }
         }
         // ShowCancelButton is read through reflection on each draw.
@@ -539,7 +562,7 @@ public static class Patches
                 Thing thing3 = splitPiece.TryMakeMinified();
                 // PerItem adds 1 for each split piece, not for each unit. Other modes add rounded
                 // mass times stack count, e.g. 30 units of base mass 0.5 add 15.
-                scaleCount += OffMapCaravanLoadingSettings.itemScaling == ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing3.def.BaseMass * thing3.stackCount);
+                scaleCount += OffMapCaravanLoadingSettings.itemScaling == (int)ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing3.def.BaseMass * thing3.stackCount);
                 Pawn pawn = CaravanInventoryUtility.FindPawnToMoveInventoryTo(thing3, pawns, null);
                 pawn.inventory.TryAddAndUnforbid(thing3);
             });
@@ -557,7 +580,7 @@ public static class Patches
                         corpse.Strip();
                     }
                     Thing thing3 = originalThing.SplitOff(numToTake);
-                    scaleCount += OffMapCaravanLoadingSettings.itemScaling == ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing3.def.BaseMass * thing3.stackCount);
+                    scaleCount += OffMapCaravanLoadingSettings.itemScaling == (int)ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing3.def.BaseMass * thing3.stackCount);
                     Pawn pawn = CaravanInventoryUtility.FindPawnToMoveInventoryTo(thing3, pawns, null);
                     pawn.inventory.TryAddAndUnforbid(thing3);
                 });
@@ -568,9 +591,9 @@ public static class Patches
 
     /// <summary>
     /// Forms the caravan right away, then sets the packing deadline on its LoadingComp. Nothing
-    /// changes if no selected pawn is owned by the player.
+    /// changes if no selected pawn is owned by the player, and false is returned.
     /// </summary>
-    public static void StartPackingProcess(Dialog_FormCaravan dialog_FormCaravan, List<TransferableOneWay> transferables, int startingTile, Map map, int CurrentTile, int destinationTile, bool AutoStripSpawnedCorpses, bool ListPlayerPawnsInventorySeparately)
+    public static bool StartPackingProcess(Dialog_FormCaravan dialog_FormCaravan, List<TransferableOneWay> transferables, int startingTile, Map map, int CurrentTile, int destinationTile, bool AutoStripSpawnedCorpses, bool ListPlayerPawnsInventorySeparately)
     {
         List<Pawn> pawnsFromTransferables = transferables.GetPawnsFromTransferables();
         // Owner check comes first, so the later per-owner division always has at least one owner.
@@ -584,7 +607,7 @@ public static class Patches
             {
                 Messages.Message("CaravanMustHaveAtLeastOneColonist".Translate(), MessageTypeDefOf.RejectInput, historical: false);
             }
-            return;
+            return false;
         }
         // Items are handed out before the caravan is created, so the pawns leave the map already
         // carrying them.
@@ -609,17 +632,17 @@ public static class Patches
         // Time is minTime plus scaled item time. With minTime 2500, a count of 100, timeperItem 50
         // and 4 owners, Square gives 2500 + 5000/2 = 5000, Linear gives 3750 and Constant gives
         // 7500. With ItemScaling.None only minTime is used.
-        if (OffMapCaravanLoadingSettings.itemScaling != ItemScaling.None)
+        if (OffMapCaravanLoadingSettings.itemScaling != (int)ItemScaling.None)
         {
-            if (OffMapCaravanLoadingSettings.pawnScaling == PawnScaling.Square)
+            if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Square)
             {
                 num4 += (int)(num * OffMapCaravanLoadingSettings.timeperItem / System.Math.Sqrt(num3));
             }
-            if (OffMapCaravanLoadingSettings.pawnScaling == PawnScaling.Linear)
+            if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Linear)
             {
                 num4 += (int)(num * OffMapCaravanLoadingSettings.timeperItem / num3);
             }
-            if (OffMapCaravanLoadingSettings.pawnScaling == PawnScaling.Constant)
+            if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Constant)
             {
                 num4 += (int)(num * OffMapCaravanLoadingSettings.timeperItem);
             }
@@ -632,7 +655,7 @@ public static class Patches
         }
         // If packing would run past the next target tick, 20000 ticks are added. Otherwise, if the
         // next sunrise-side target is under 20000 ticks away, the wait grows by that gap.
-        if (OffMapCaravanLoadingSettings.loadResting == SchedulingStyle.RandyRegular)
+        if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.RandyRegular)
         {
             if (GetTicksToSunsetDarklight(Find.TickManager.TicksAbs, caravan) < num4)
             {
@@ -643,7 +666,7 @@ public static class Patches
                 num4 += GetTicksToSunriseDarklight(Find.TickManager.TicksAbs, caravan);
             }
         }
-        else if (OffMapCaravanLoadingSettings.loadResting == SchedulingStyle.ColonyClock)
+        else if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.ColonyClock)
         {
             // ColonyClock example: at day tick 50000 with a 7500-tick wait, sunset is 5000 away,
             // so the wait becomes 27500. At day tick 2000 sunset is 53000 away, but sunrise is
@@ -660,5 +683,6 @@ public static class Patches
         // The deadline is measured on TicksGame, while the rest checks above use TicksAbs.
         component.tickDone = Find.TickManager.TicksGame + num4;
         component.busyPacking = true;
+        return true;
     }
 }
