@@ -113,18 +113,19 @@ namespace OffMapCaravanLoading
                 {
                     if ((int)OffMapCaravanLoadingSettings.HostileTime == 0)
                     {
-                        Utilities.SendCaravan(__instance, ___startingTile, ___destinationTile);
-                        __instance.Close();
+                        if (Utilities.SendCaravan(__instance, ___startingTile, ___destinationTile))
+                            __instance.Close();
                     }
                     else
                     {
                         // HostileTick is a static shared by every dialog and map. A new wait
                         // window starts only once the stored tick is more than a day (60000 ticks)
-                        // in the past. For example, with HostileTime 5000 and a first attempt at
-                        // tick 100000, HostileTick becomes 105000 and the message shows 2.0 hours.
+                        // in the past or, after an earlier save is loaded, more than a day ahead.
+                        // For example, with HostileTime 5000 and a first attempt at tick 100000,
+                        // HostileTick becomes 105000 and the message shows 2.0 hours.
                         // An attempt at 103000 reports 0.8 hours, and one at 106000 sends the
                         // caravan. A new wait starts only after tick 165000.
-                        if (Find.TickManager.TicksGame - 60000 > Utilities.HostileTick)
+                        if (Find.TickManager.TicksGame - 60000 > Utilities.HostileTick || Utilities.HostileTick - 60000 > Find.TickManager.TicksGame)
                         {
                             Utilities.HostileTick = Find.TickManager.TicksGame + (int)OffMapCaravanLoadingSettings.HostileTime;
                             Messages.Message("OMCL.Message.CannotPack_HostilesOnMap_Wait".Translate((OffMapCaravanLoadingSettings.HostileTime / 2500f).ToString("f1")), MessageTypeDefOf.RejectInput, false);
@@ -133,8 +134,8 @@ namespace OffMapCaravanLoading
                         {
                             if (Find.TickManager.TicksGame > Utilities.HostileTick)
                             {
-                                Utilities.SendCaravan(__instance, ___startingTile, ___destinationTile);
-                                __instance.Close();
+                                if (Utilities.SendCaravan(__instance, ___startingTile, ___destinationTile))
+                                    __instance.Close();
                             }
                             else
                                 Messages.Message("OMCL.Message.CannotPack_HostilesOnMap_Wait".Translate(((Utilities.HostileTick - Find.TickManager.TicksGame) / 2500f).ToString("f1")), MessageTypeDefOf.RejectInput, false);
@@ -146,8 +147,8 @@ namespace OffMapCaravanLoading
             }
             else
             {
-                Utilities.SendCaravan(__instance, ___startingTile, ___destinationTile);
-                __instance.Close();
+                if (Utilities.SendCaravan(__instance, ___startingTile, ___destinationTile))
+                    __instance.Close();
             }
 
             return false;
@@ -162,7 +163,7 @@ namespace OffMapCaravanLoading
         /// </summary>
         public static MethodInfo CheckForErrors = AccessTools.Method(typeof(Dialog_FormCaravan), "CheckForErrors", new Type[] { typeof(List<Pawn>) });
         public static MethodInfo AddItemsFromTransferablesToRandomInventories = AccessTools.Method(typeof(Dialog_FormCaravan), "AddItemsFromTransferablesToRandomInventories", new Type[] { typeof(List<Pawn>) });
-        public static MethodInfo Map = AccessTools.PropertyGetter(typeof(Dialog_FormCaravan), "map");
+        public static FieldInfo Map = AccessTools.Field(typeof(Dialog_FormCaravan), "map");
         public static int HostileTick = -60000;
         /// <summary>
         /// Fixed mass used only by GetExampleTicksTaken to give a preview time that does not depend
@@ -245,20 +246,20 @@ namespace OffMapCaravanLoading
             return 60000 - dayTick + 25000;
         }
 
-        public static void SendCaravan(Dialog_FormCaravan __instance, PlanetTile startingTile, PlanetTile destinationTile)
+        public static bool SendCaravan(Dialog_FormCaravan __instance, PlanetTile startingTile, PlanetTile destinationTile)
         {
             List<Pawn> pawnsFromTransferables = __instance.transferables.GetPawnsFromTransferables();
-            // When the dialog's own validation fails, the method returns before any caravan is
-            // created or any items are moved.
+            // When the dialog's own validation fails, the method returns false before any caravan
+            // is created or any items are moved, so the dialog stays open.
             if (!(bool)CheckForErrors.Invoke(__instance, new object[] { pawnsFromTransferables }))
-                return;
+                return false;
             AddItemsFromTransferablesToRandomInventories.Invoke(__instance, new object[] { pawnsFromTransferables });
             PlanetTile planetTile = startingTile;
             // An invalid starting tile falls back first to a random best exit tile for the map,
             // then to the dialog's current tile.
             if (!planetTile.Valid)
             {
-                planetTile = CaravanExitMapUtility.RandomBestExitTileFrom((Map)Map.Invoke(__instance, null));
+                planetTile = CaravanExitMapUtility.RandomBestExitTileFrom((Map)Map.GetValue(__instance));
             }
             if (!planetTile.Valid)
             {
@@ -324,6 +325,7 @@ namespace OffMapCaravanLoading
             // TicksGame because the inspect string subtracts TicksGame from it.
             loadingComp.tickDone = Find.TickManager.TicksGame + totalTimeTaken;
             loadingComp.busyPacking = true;
+            return true;
         }
     }
 }

@@ -423,7 +423,7 @@ public static class Patches
                             ___reform, ___reform))
                             __instance.Close();
                     }
-                    else if (Find.TickManager.TicksGame - GenDate.TicksPerDay > hostileTick)
+                    else if (Find.TickManager.TicksGame - GenDate.TicksPerDay > hostileTick || hostileTick - GenDate.TicksPerDay > Find.TickManager.TicksGame)
                     {
                         hostileTick = Find.TickManager.TicksGame + (int)OffMapCaravanLoadingSettings.hostileTime;
                         Messages.Message("Cannot pack, hostiles on map, wait {0}h".Formatted((OffMapCaravanLoadingSettings.hostileTime / 2500f).ToString("f1")), MessageTypeDefOf.RejectInput, historical: false);
