@@ -172,12 +172,12 @@ public static class Patches
         {
             stringBuilder.AppendLine();
         }
-        int num = 0;
-        int num2 = 0;
-        int num3 = 0;
-        int num4 = 0;
-        int num5 = 0;
-        int num6 = 0;
+        int colonistCount = 0;
+        int animalCount = 0;
+        int prisonerCount = 0;
+        int downedCount = 0;
+        int mentalStateCount = 0;
+        int mechCount = 0;
         // Each pawn falls into at most one of colonist, animal, prisoner or mech, in that order of
         // checks. Downed and mental-state counts are kept independently and may overlap with those
         // groups.
@@ -185,73 +185,73 @@ public static class Patches
         {
             if (__instance.pawns[j].IsColonist)
             {
-                num++;
+                colonistCount++;
             }
             else if (__instance.pawns[j].RaceProps.Animal)
             {
-                num2++;
+                animalCount++;
             }
             else if (__instance.pawns[j].IsPrisoner)
             {
-                num3++;
+                prisonerCount++;
             }
             else if (__instance.pawns[j].RaceProps.IsMechanoid)
             {
-                num6++;
+                mechCount++;
             }
             // Pawns whose life stage is always downed are not reported as downed.
             if (__instance.pawns[j].Downed && !__instance.pawns[j].ageTracker.CurLifeStage.alwaysDowned)
             {
-                num4++;
+                downedCount++;
             }
             if (__instance.pawns[j].InMentalState)
             {
-                num5++;
+                mentalStateCount++;
             }
         }
-        stringBuilder.Append("CaravanColonistsCount".Translate(num, ((num == 1) ? Faction.OfPlayer.def.pawnSingular : Faction.OfPlayer.def.pawnsPlural)));
-        if (num2 == 1)
+        stringBuilder.Append("CaravanColonistsCount".Translate(colonistCount, ((colonistCount == 1) ? Faction.OfPlayer.def.pawnSingular : Faction.OfPlayer.def.pawnsPlural)));
+        if (animalCount == 1)
         {
             stringBuilder.Append(", " + "CaravanAnimal".Translate());
         }
-        else if (num2 > 1)
+        else if (animalCount > 1)
         {
-            stringBuilder.Append(", " + "CaravanAnimalsCount".Translate(num2));
+            stringBuilder.Append(", " + "CaravanAnimalsCount".Translate(animalCount));
         }
-        if (num3 == 1)
+        if (prisonerCount == 1)
         {
             stringBuilder.Append(", " + "CaravanPrisoner".Translate());
         }
-        else if (num3 > 1)
+        else if (prisonerCount > 1)
         {
-            stringBuilder.Append(", " + "CaravanPrisonersCount".Translate(num3));
+            stringBuilder.Append(", " + "CaravanPrisonersCount".Translate(prisonerCount));
         }
         // Mech counts are only shown when Biotech is active, though they are counted regardless.
         if (ModsConfig.BiotechActive)
         {
-            if (num6 == 1)
+            if (mechCount == 1)
             {
                 stringBuilder.Append(", " + "CaravanMech".Translate());
             }
-            else if (num6 > 1)
+            else if (mechCount > 1)
             {
-                stringBuilder.Append(", " + "CaravanMechsCount".Translate(num6));
+                stringBuilder.Append(", " + "CaravanMechsCount".Translate(mechCount));
             }
         }
         stringBuilder.AppendLine();
-        if (num5 > 0)
+        if (mentalStateCount > 0)
         {
-            stringBuilder.Append("CaravanPawnsInMentalState".Translate(num5));
+            stringBuilder.Append("CaravanPawnsInMentalState".Translate(mentalStateCount));
         }
-        if (num4 > 0)
+        if (downedCount > 0)
         {
-            if (num5 > 0)
+            if (mentalStateCount > 0)
             {
                 stringBuilder.Append(", ");
             }
-            stringBuilder.Append("CaravanPawnsDowned".Translate(num4));
+            stringBuilder.Append("CaravanPawnsDowned".Translate(downedCount));
         }
-        if (num5 > 0 || num4 > 0)
+        if (mentalStateCount > 0 || downedCount > 0)
         {
             stringBuilder.AppendLine();
         }
@@ -281,9 +281,9 @@ public static class Patches
         if (__instance.pather.Moving)
         {
             // Converts ticks to days at 60000 ticks per day, e.g. 90000 ticks shows as 1.5.
-            float num7 = (float)CaravanArrivalTimeEstimator.EstimatedTicksToArrive(__instance, true) / 60000f;
+            float daysToDestination = (float)CaravanArrivalTimeEstimator.EstimatedTicksToArrive(__instance, true) / 60000f;
             stringBuilder.AppendLine();
-            stringBuilder.Append("CaravanEstimatedTimeToDestination".Translate(num7.ToString("0.#")));
+            stringBuilder.Append("CaravanEstimatedTimeToDestination".Translate(daysToDestination.ToString("0.#")));
         }
         if (__instance.AllOwnersDowned)
         {
@@ -407,8 +407,8 @@ public static class Patches
     {
         // Send button sits at the right edge, 72 pixels above the bottom of the given rect. The
         // other buttons reuse its y.
-        Rect rect2 = new Rect(rect.width - ___BottomButtonSize.x, rect.height - 55f - 17f, ___BottomButtonSize.x, ___BottomButtonSize.y);
-        if (Widgets.ButtonText(rect2, "Send".Translate()))
+        Rect sendRect = new Rect(rect.width - ___BottomButtonSize.x, rect.height - 55f - 17f, ___BottomButtonSize.x, ___BottomButtonSize.y);
+        if (Widgets.ButtonText(sendRect, "Send".Translate()))
         {
             // With an active threat on the map, packing is either refused or delayed by
             // hostileTime, depending on the leaveHostile setting.
@@ -454,15 +454,15 @@ public static class Patches
         bool showCancelButton = (bool)ShowCancelButton.Invoke(__instance, null);
         if (showCancelButton)
         {
-            Rect rect3 = new Rect(0f, rect2.y, ___BottomButtonSize.x, ___BottomButtonSize.y);
-            if (Widgets.ButtonText(rect3, "CancelButton".Translate()))
+            Rect cancelRect = new Rect(0f, sendRect.y, ___BottomButtonSize.x, ___BottomButtonSize.y);
+            if (Widgets.ButtonText(cancelRect, "CancelButton".Translate()))
             {
                 __instance.Close();
             }
         }
         // Reset sits just left of centre and the route button just right of it, 17 pixels apart.
-        Rect rect4 = new Rect(rect.width / 2f - ___BottomButtonSize.x - 8.5f, rect2.y, ___BottomButtonSize.x, ___BottomButtonSize.y);
-        if (Widgets.ButtonText(rect4, "ResetButton".Translate()))
+        Rect resetRect = new Rect(rect.width / 2f - ___BottomButtonSize.x - 8.5f, sendRect.y, ___BottomButtonSize.x, ___BottomButtonSize.y);
+        if (Widgets.ButtonText(resetRect, "ResetButton".Translate()))
         {
             SoundDefOf.Tick_Low.PlayOneShotOnCamera();
             // Recalculates the transferables list, discarding the player's selections.
@@ -470,38 +470,38 @@ public static class Patches
         }
         if (___canChooseRoute)
         {
-            Rect rect5 = new Rect(rect.width / 2f + 8.5f, rect2.y, ___BottomButtonSize.x, ___BottomButtonSize.y);
-            if (Widgets.ButtonText(rect5, "ChangeRouteButton".Translate()))
+            Rect routeRect = new Rect(rect.width / 2f + 8.5f, sendRect.y, ___BottomButtonSize.x, ___BottomButtonSize.y);
+            if (Widgets.ButtonText(routeRect, "ChangeRouteButton".Translate()))
             {
                 __instance.soundClose.PlayOneShotOnCamera();
                 Find.WorldRoutePlanner.Start(__instance);
             }
             if (___destinationTile != -1)
             {
-                Rect rect6 = rect2;
-                rect6.y += rect2.height + 4f;
-                rect6.height = 200f;
-                rect6.xMin -= 200f;
+                Rect daysLabelRect = sendRect;
+                daysLabelRect.y += sendRect.height + 4f;
+                daysLabelRect.height = 200f;
+                daysLabelRect.xMin -= 200f;
                 // Text.Anchor is shared GUI state, so it is put back to UpperLeft after the
                 // right-aligned label.
                 Text.Anchor = TextAnchor.UpperRight;
                 // TicksToArrive is divided by 60000 to show days.
-                Widgets.Label(rect6, "CaravanEstimatedDaysToDestination".Translate(((int)TicksToArrive.Invoke(__instance, null) / 60000f).ToString("0.#")));
+                Widgets.Label(daysLabelRect, "CaravanEstimatedDaysToDestination".Translate(((int)TicksToArrive.Invoke(__instance, null) / 60000f).ToString("0.#")));
                 Text.Anchor = TextAnchor.UpperLeft;
             }
         }
 
-        float x = 200f;
+        float width = 200f;
         float height = ___BottomButtonSize.y / 2f;
         // Half-height button below Send that runs the dialog's own TrySend, forming the caravan
         // the standard way with no packing delay.
-        if (Widgets.ButtonText(new Rect(0f, rect2.yMax + 4f, x, height), "Send (vanilla)"))
+        if (Widgets.ButtonText(new Rect(0f, sendRect.yMax + 4f, width, height), "Send (vanilla)"))
         {
             TrySend.Invoke(__instance, null);
         }
         if (Prefs.DevMode)
         {
-            if (Widgets.ButtonText(new Rect(204f, rect2.yMax + 4f, x, height), "DEV: Select everything"))
+            if (Widgets.ButtonText(new Rect(204f, sendRect.yMax + 4f, width, height), "DEV: Select everything"))
             {
                 SoundDefOf.Tick_High.PlayOneShotOnCamera();
                 SetToSendEverything.Invoke(__instance, null);
@@ -559,12 +559,12 @@ public static class Patches
             // inventory of the member chosen by FindPawnToMoveInventoryTo.
             TransferableUtility.Transfer(transferables[k].things, transferables[k].CountToTransfer, delegate (Thing splitPiece, IThingHolder originalHolder)
             {
-                Thing thing3 = splitPiece.TryMakeMinified();
+                Thing thing = splitPiece.TryMakeMinified();
                 // PerItem adds 1 for each split piece, not for each unit. Other modes add rounded
                 // mass times stack count, e.g. 30 units of base mass 0.5 add 15.
-                scaleCount += OffMapCaravanLoadingSettings.itemScaling == (int)ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing3.def.BaseMass * thing3.stackCount);
-                Pawn pawn = CaravanInventoryUtility.FindPawnToMoveInventoryTo(thing3, pawns, null);
-                pawn.inventory.TryAddAndUnforbid(thing3);
+                scaleCount += OffMapCaravanLoadingSettings.itemScaling == (int)ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing.def.BaseMass * thing.stackCount);
+                Pawn pawn = CaravanInventoryUtility.FindPawnToMoveInventoryTo(thing, pawns, null);
+                pawn.inventory.TryAddAndUnforbid(thing);
             });
         }
         // Corpses are handled in a second pass, unsplit, and stripped first when the flag is set
@@ -579,10 +579,10 @@ public static class Patches
                     {
                         corpse.Strip();
                     }
-                    Thing thing3 = originalThing.SplitOff(numToTake);
-                    scaleCount += OffMapCaravanLoadingSettings.itemScaling == (int)ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing3.def.BaseMass * thing3.stackCount);
-                    Pawn pawn = CaravanInventoryUtility.FindPawnToMoveInventoryTo(thing3, pawns, null);
-                    pawn.inventory.TryAddAndUnforbid(thing3);
+                    Thing thing = originalThing.SplitOff(numToTake);
+                    scaleCount += OffMapCaravanLoadingSettings.itemScaling == (int)ItemScaling.PerItem ? 1 : Mathf.RoundToInt(thing.def.BaseMass * thing.stackCount);
+                    Pawn pawn = CaravanInventoryUtility.FindPawnToMoveInventoryTo(thing, pawns, null);
+                    pawn.inventory.TryAddAndUnforbid(thing);
                 });
             }
         }
@@ -593,7 +593,7 @@ public static class Patches
     /// Forms the caravan right away, then sets the packing deadline on its LoadingComp. Nothing
     /// changes if no selected pawn is owned by the player, and false is returned.
     /// </summary>
-    public static bool StartPackingProcess(Dialog_FormCaravan dialog_FormCaravan, List<TransferableOneWay> transferables, int startingTile, Map map, int CurrentTile, int destinationTile, bool AutoStripSpawnedCorpses, bool ListPlayerPawnsInventorySeparately)
+    public static bool StartPackingProcess(Dialog_FormCaravan dialog, List<TransferableOneWay> transferables, int startingTile, Map map, int CurrentTile, int destinationTile, bool AutoStripSpawnedCorpses, bool ListPlayerPawnsInventorySeparately)
     {
         List<Pawn> pawnsFromTransferables = transferables.GetPawnsFromTransferables();
         // Owner check comes first, so the later per-owner division always has at least one owner.
@@ -611,24 +611,24 @@ public static class Patches
         }
         // Items are handed out before the caravan is created, so the pawns leave the map already
         // carrying them.
-        int num = AddItemsFromTransferablesToRandomInventories(dialog_FormCaravan, pawnsFromTransferables, transferables, AutoStripSpawnedCorpses, ListPlayerPawnsInventorySeparately);
-        int num2 = startingTile;
+        int scaleCount = AddItemsFromTransferablesToRandomInventories(dialog, pawnsFromTransferables, transferables, AutoStripSpawnedCorpses, ListPlayerPawnsInventorySeparately);
+        int exitTile = startingTile;
         // Exit tile falls back from the dialog's starting tile to a random best exit tile, then to
         // the current tile.
-        if (num2 < 0)
+        if (exitTile < 0)
         {
-            num2 = CaravanExitMapUtility.RandomBestExitTileFrom(map);
+            exitTile = CaravanExitMapUtility.RandomBestExitTileFrom(map);
         }
-        if (num2 < 0)
+        if (exitTile < 0)
         {
-            num2 = CurrentTile;
+            exitTile = CurrentTile;
         }
-        Caravan caravan = CaravanExitMapUtility.ExitMapAndCreateCaravan(pawnsFromTransferables, Faction.OfPlayer, CurrentTile, num2, destinationTile);
+        Caravan caravan = CaravanExitMapUtility.ExitMapAndCreateCaravan(pawnsFromTransferables, Faction.OfPlayer, CurrentTile, exitTile, destinationTile);
         // The pather is paused so the caravan cannot move until packing finishes.
         caravan.pather.Paused = true;
         LoadingComp component = caravan.GetComponent<LoadingComp>();
-        int num3 = pawnsFromTransferables.Where((Pawn x) => x.IsOwner(Faction.OfPlayer)).Count();
-        int num4 = (int)OffMapCaravanLoadingSettings.minTime;
+        int ownerCount = pawnsFromTransferables.Where((Pawn x) => x.IsOwner(Faction.OfPlayer)).Count();
+        int ticksToPack = (int)OffMapCaravanLoadingSettings.minTime;
         // Time is minTime plus scaled item time. With minTime 2500, a count of 100, timeperItem 50
         // and 4 owners, Square gives 2500 + 5000/2 = 5000, Linear gives 3750 and Constant gives
         // 7500. With ItemScaling.None only minTime is used.
@@ -636,34 +636,34 @@ public static class Patches
         {
             if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Square)
             {
-                num4 += (int)(num * OffMapCaravanLoadingSettings.timeperItem / System.Math.Sqrt(num3));
+                ticksToPack += (int)(scaleCount * OffMapCaravanLoadingSettings.timeperItem / System.Math.Sqrt(ownerCount));
             }
             if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Linear)
             {
-                num4 += (int)(num * OffMapCaravanLoadingSettings.timeperItem / num3);
+                ticksToPack += (int)(scaleCount * OffMapCaravanLoadingSettings.timeperItem / ownerCount);
             }
             if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Constant)
             {
-                num4 += (int)(num * OffMapCaravanLoadingSettings.timeperItem);
+                ticksToPack += (int)(scaleCount * OffMapCaravanLoadingSettings.timeperItem);
             }
         }
         // The cap is applied before the rest adjustment, so the final wait can still exceed
         // maxTime.
-        if (num4 > OffMapCaravanLoadingSettings.maxTime)
+        if (ticksToPack > OffMapCaravanLoadingSettings.maxTime)
         {
-            num4 = (int)OffMapCaravanLoadingSettings.maxTime;
+            ticksToPack = (int)OffMapCaravanLoadingSettings.maxTime;
         }
         // If packing would run past the next target tick, 20000 ticks are added. Otherwise, if the
         // next sunrise-side target is under 20000 ticks away, the wait grows by that gap.
         if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.RandyRegular)
         {
-            if (GetTicksToSunsetDarklight(Find.TickManager.TicksAbs, caravan) < num4)
+            if (GetTicksToSunsetDarklight(Find.TickManager.TicksAbs, caravan) < ticksToPack)
             {
-                num4 += 20000;
+                ticksToPack += 20000;
             }
             else if (GetTicksToSunriseDarklight(Find.TickManager.TicksAbs, caravan) < 20000)
             {
-                num4 += GetTicksToSunriseDarklight(Find.TickManager.TicksAbs, caravan);
+                ticksToPack += GetTicksToSunriseDarklight(Find.TickManager.TicksAbs, caravan);
             }
         }
         else if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.ColonyClock)
@@ -671,17 +671,17 @@ public static class Patches
             // ColonyClock example: at day tick 50000 with a 7500-tick wait, sunset is 5000 away,
             // so the wait becomes 27500. At day tick 2000 sunset is 53000 away, but sunrise is
             // 13000 away, so 13000 is added.
-            if (GetTicksToSunset(Find.TickManager.TicksAbs, caravan) < num4)
+            if (GetTicksToSunset(Find.TickManager.TicksAbs, caravan) < ticksToPack)
             {
-                num4 += 20000;
+                ticksToPack += 20000;
             }
             else if (GetTicksToSunrise(Find.TickManager.TicksAbs, caravan) < 20000)
             {
-                num4 += GetTicksToSunrise(Find.TickManager.TicksAbs, caravan);
+                ticksToPack += GetTicksToSunrise(Find.TickManager.TicksAbs, caravan);
             }
         }
         // The deadline is measured on TicksGame, while the rest checks above use TicksAbs.
-        component.tickDone = Find.TickManager.TicksGame + num4;
+        component.tickDone = Find.TickManager.TicksGame + ticksToPack;
         component.busyPacking = true;
         return true;
     }
