@@ -93,7 +93,7 @@ namespace OffMapCaravanLoading
             stringBuilder.AppendLine();
             // The remaining ticks are divided by 2500, the ticks in an in-game hour. For example,
             // 6250 ticks left shows as 2.5.
-            stringBuilder.Append("OMCL.BusyPacking.Label".Translate(((float)(loadingComp.tickDone - Find.TickManager.TicksGame) / 2500f).ToString("0.#")));
+            stringBuilder.Append("OMCL.BusyPacking.Label".Translate(((loadingComp.tickDone - Find.TickManager.TicksGame) / 2500f).ToString("0.#")));
             __result += stringBuilder.ToString();
 
         }

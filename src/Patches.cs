@@ -281,7 +281,7 @@ public static class Patches
         if (__instance.pather.Moving)
         {
             // Converts ticks to days at 60000 ticks per day, e.g. 90000 ticks shows as 1.5.
-            float daysToDestination = (float)CaravanArrivalTimeEstimator.EstimatedTicksToArrive(__instance, true) / 60000f;
+            float daysToDestination = (float)CaravanArrivalTimeEstimator.EstimatedTicksToArrive(__instance, true) / GenDate.TicksPerDay;
             stringBuilder.AppendLine();
             stringBuilder.Append("CaravanEstimatedTimeToDestination".Translate(daysToDestination.ToString("0.#")));
         }
@@ -486,7 +486,7 @@ public static class Patches
                 // right-aligned label.
                 Text.Anchor = TextAnchor.UpperRight;
                 // TicksToArrive is divided by 60000 to show days.
-                Widgets.Label(daysLabelRect, "CaravanEstimatedDaysToDestination".Translate(((int)TicksToArrive.Invoke(__instance, null) / 60000f).ToString("0.#")));
+                Widgets.Label(daysLabelRect, "CaravanEstimatedDaysToDestination".Translate(((int)TicksToArrive.Invoke(__instance, null) / (float)GenDate.TicksPerDay).ToString("0.#")));
                 Text.Anchor = TextAnchor.UpperLeft;
             }
         }
@@ -636,7 +636,7 @@ public static class Patches
         {
             if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Square)
             {
-                ticksToPack += (int)(scaleCount * OffMapCaravanLoadingSettings.timeperItem / System.Math.Sqrt(ownerCount));
+                ticksToPack += (int)(scaleCount * OffMapCaravanLoadingSettings.timeperItem / Math.Sqrt(ownerCount));
             }
             if (OffMapCaravanLoadingSettings.pawnScaling == (int)PawnScaling.Linear)
             {
