@@ -246,27 +246,27 @@ namespace OffMapCaravanLoading
             return 60000 - dayTick + 25000;
         }
 
-        public static bool SendCaravan(Dialog_FormCaravan __instance, PlanetTile startingTile, PlanetTile destinationTile)
+        public static bool SendCaravan(Dialog_FormCaravan dialog, PlanetTile startingTile, PlanetTile destinationTile)
         {
-            List<Pawn> pawnsFromTransferables = __instance.transferables.GetPawnsFromTransferables();
+            List<Pawn> pawnsFromTransferables = dialog.transferables.GetPawnsFromTransferables();
             // When the dialog's own validation fails, the method returns false before any caravan
             // is created or any items are moved, so the dialog stays open.
-            if (!(bool)CheckForErrors.Invoke(__instance, new object[] { pawnsFromTransferables }))
+            if (!(bool)CheckForErrors.Invoke(dialog, new object[] { pawnsFromTransferables }))
                 return false;
-            AddItemsFromTransferablesToRandomInventories.Invoke(__instance, new object[] { pawnsFromTransferables });
+            AddItemsFromTransferablesToRandomInventories.Invoke(dialog, new object[] { pawnsFromTransferables });
             PlanetTile planetTile = startingTile;
             // An invalid starting tile falls back first to a random best exit tile for the map,
             // then to the dialog's current tile.
             if (!planetTile.Valid)
             {
-                planetTile = CaravanExitMapUtility.RandomBestExitTileFrom((Map)Map.GetValue(__instance));
+                planetTile = CaravanExitMapUtility.RandomBestExitTileFrom((Map)Map.GetValue(dialog));
             }
             if (!planetTile.Valid)
             {
-                planetTile = __instance.CurrentTile;
+                planetTile = dialog.CurrentTile;
             }
 
-            Caravan caravan = CaravanExitMapUtility.ExitMapAndCreateCaravan(pawnsFromTransferables, Faction.OfPlayer, __instance.CurrentTile, planetTile, destinationTile, true);
+            Caravan caravan = CaravanExitMapUtility.ExitMapAndCreateCaravan(pawnsFromTransferables, Faction.OfPlayer, dialog.CurrentTile, planetTile, destinationTile, true);
 
             // The caravan starts paused so it cannot travel before packing finishes.
             caravan.pather.Paused = true;
