@@ -57,7 +57,7 @@ namespace OffMapCaravanLoading
 
 	public enum PawnScaling { Square = 0, Linear = 1, Constant = 2 }
 
-	public enum SchedulingStyle { ColonyClock = 1, RandyRegular = 2 }
+	public enum SchedulingStyle { PauseAtNight = 1, PauseAtDay = 2 }
 
 	//Settings in mod menu
 	public class OffMapCaravanLoadingMod : Mod

@@ -655,7 +655,7 @@ public static class Patches
         }
         // If packing would run past the next target tick, 20000 ticks are added. Otherwise, if the
         // next sunrise-side target is under 20000 ticks away, the wait grows by that gap.
-        if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.RandyRegular)
+        if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.PauseAtDay)
         {
             if (GetTicksToSunsetDarklight(Find.TickManager.TicksAbs, caravan) < ticksToPack)
             {
@@ -666,9 +666,9 @@ public static class Patches
                 ticksToPack += GetTicksToSunriseDarklight(Find.TickManager.TicksAbs, caravan);
             }
         }
-        else if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.ColonyClock)
+        else if (OffMapCaravanLoadingSettings.loadResting == (int)SchedulingStyle.PauseAtNight)
         {
-            // ColonyClock example: at day tick 50000 with a 7500-tick wait, sunset is 5000 away,
+            // PauseAtNight example: at day tick 50000 with a 7500-tick wait, sunset is 5000 away,
             // so the wait becomes 27500. At day tick 2000 sunset is 53000 away, but sunrise is
             // 13000 away, so 13000 is added.
             if (GetTicksToSunset(Find.TickManager.TicksAbs, caravan) < ticksToPack)
