@@ -73,7 +73,6 @@ namespace OffMapCaravanLoading
 
 		public override void DoSettingsWindowContents(Rect inRect)
 		{
-			Rect rect = new Rect(0f, 0f, inRect.width, inRect.height - 10f).ContractedBy(10f);
 			Listing_Standard listing_Standard = new Listing_Standard();
 			listing_Standard.Begin(inRect);
 

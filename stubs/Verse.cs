@@ -89,12 +89,6 @@ namespace Verse
         }
     }
 
-    public static class GenUI
-    {
-        public static Rect ContractedBy(this Rect rect, float margin) =>
-            new Rect(rect.x + margin, rect.y + margin, rect.width - 2f * margin, rect.height - 2f * margin);
-    }
-
     public class Def
     {
         public string defName;
