@@ -125,7 +125,7 @@ namespace OffMapCaravanLoading
                         // HostileTick becomes 105000 and the message shows 2.0 hours.
                         // An attempt at 103000 reports 0.8 hours, and one at 106000 sends the
                         // caravan. A new wait starts only after tick 165000.
-                        if (Find.TickManager.TicksGame - 60000 > Utilities.HostileTick || Utilities.HostileTick - 60000 > Find.TickManager.TicksGame)
+                        if (Find.TickManager.TicksGame - GenDate.TicksPerDay > Utilities.HostileTick || Utilities.HostileTick - GenDate.TicksPerDay > Find.TickManager.TicksGame)
                         {
                             Utilities.HostileTick = Find.TickManager.TicksGame + (int)OffMapCaravanLoadingSettings.HostileTime;
                             Messages.Message("OMCL.Message.CannotPack_HostilesOnMap_Wait".Translate((OffMapCaravanLoadingSettings.HostileTime / 2500f).ToString("f1")), MessageTypeDefOf.RejectInput, false);
